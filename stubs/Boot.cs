@@ -37,10 +37,12 @@ namespace Verse
         }
     }
 
+    /// <summary>Dev Mode actions come from the assemblies built against the game, as mods are.</summary>
     public static class DebugTools
     {
         private static IEnumerable<(DebugActionAttribute attr, MethodInfo method)> Actions =>
-            GenTypes.AllTypes.SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+            GenTypes.AllTypes.Where(t => t.Assembly.GetReferencedAssemblies().Any(r => r.Name == typeof(Game).Assembly.GetName().Name))
+                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 .Select(m => (m.GetCustomAttribute<DebugActionAttribute>(), m)).Where(a => a.Item1 != null);
 
         public static IEnumerable<string> Labels => Actions.Select(a => a.attr.name);
