@@ -32,7 +32,6 @@ namespace Verse
     {
         public Type thingClass = typeof(ThingWithComps);
         public ThingCategory category = ThingCategory.Item;
-        public int stackLimit = 1;
         public float BaseMarketValue = 1f;
         public bool weaponMelee, weaponRanged;
         public RaceProperties race;
@@ -103,9 +102,8 @@ namespace Verse
             Def[] defs =
             {
                 human,
-                new ThingDef { defName = "Silver", label = "silver", stackLimit = 500, BaseMarketValue = 1f },
+                new ThingDef { defName = "Silver", label = "silver", BaseMarketValue = 1f },
                 new ThingDef { defName = "MeleeWeapon_Knife", label = "knife", BaseMarketValue = 60f, weaponMelee = true },
-                new ThingDef { defName = "Gun_Revolver", label = "revolver", BaseMarketValue = 150f, weaponRanged = true },
                 new ThingDef { defName = "Bed", label = "bed", thingClass = typeof(Building_Bed), category = ThingCategory.Building },
                 new ThingDef { defName = "Table", label = "table", thingClass = typeof(Building), category = ThingCategory.Building },
                 new ThingDef { defName = "Fire", label = "fire", thingClass = typeof(Fire), category = ThingCategory.Ethereal },
@@ -162,7 +160,7 @@ namespace RimWorld
 
     [DefOf] public static class JobDefOf { public static JobDef Wait, Goto, AttackMelee; }
     [DefOf] public static class LetterDefOf { public static LetterDef ThreatBig, ThreatSmall; }
-    [DefOf] public static class ThingDefOf { public static ThingDef Silver, Human, Bed, Table, MeleeWeapon_Knife, Fire; }
+    [DefOf] public static class ThingDefOf { public static ThingDef Silver, Bed, Table, MeleeWeapon_Knife, Fire; }
     [DefOf] public static class FactionDefOf { public static FactionDef PlayerColony, OutlanderCivil, Pirate; }
     [DefOf] public static class MessageTypeDefOf { public static MessageTypeDef PositiveEvent, NeutralEvent, NegativeEvent; }
     [DefOf] public static class InteractionDefOf { public static InteractionDef Chitchat; }
