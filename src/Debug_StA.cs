@@ -312,7 +312,7 @@ public static class Debug_StA
 
         // Prefer a sleeping colonist; fall back to any colonist for testing
         Pawn preferred = Find.CurrentMap.mapPawns.FreeColonistsSpawned
-            .Where(p => p.InBed() && !p.Awake())
+            .Where(p => p != record.pawn && p.InBed() && !p.Awake())
             .RandomElementWithFallback(null);
 
         // A colonist counts as sleeping only if it is in bed and not awake;
@@ -320,11 +320,12 @@ public static class Debug_StA
         if (preferred == null)
         {
             Log.Warning("[Stay Awhile] No sleeping colonist found — forcing attack on random colonist.");
-            // Any free spawned colonist may be the target here, whether awake or not.
-            preferred = Find.CurrentMap.mapPawns.FreeColonistsSpawned.RandomElementWithFallback();
+            // Any free spawned colonist but the saboteur may be the target here, whether awake or not.
+            preferred = Find.CurrentMap.mapPawns.FreeColonistsSpawned
+                .Where(p => p != record.pawn).RandomElementWithFallback();
         }
 
-        // Only reached on a map with no free spawned colonists.
+        // Only reached on a map with no free spawned colonist besides the saboteur.
         if (preferred == null)
         {
             Log.Warning("[Stay Awhile] No colonist found at all.");

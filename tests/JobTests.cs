@@ -257,6 +257,9 @@ public class JobTests
         Pawn attacker = Debug("Spawn saboteur (Night Attack)");
         var r = Record(attacker);
         (r.expiryTick, r.nightAttackAttempts) = (0, 22);
+        // The attacker, asleep in the free bed, is no victim of its own.
+        (attacker.Position, attacker.asleep) = (new IntVec3(13, 0, 11), true);
+        attacker.jobs.StartJob(JobMaker.MakeJob(JobDefOf.Wait, 5000), JobCondition.InterruptForced);
         Tick(2500);
         Assert.Equal(23, r.nightAttackAttempts);
         Tick(2500);

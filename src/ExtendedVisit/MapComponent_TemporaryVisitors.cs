@@ -337,7 +337,7 @@ public class MapComponent_TemporaryVisitors : MapComponent
             case SaboteurBehavior.NightAttack:
                 // No sleeping colonist keeps letterSent false so later checks search again until
                 // the attempt cap.
-                Pawn target = FindSleepingColonist();
+                Pawn target = FindSleepingColonist(r.pawn);
                 if (target != null)
                 {
                     TriggerNightAttack(r, target);
@@ -545,7 +545,7 @@ public class MapComponent_TemporaryVisitors : MapComponent
         switch (r.saboteurBehavior)
         {
             case SaboteurBehavior.NightAttack:
-                Pawn target = FindSleepingColonist();
+                Pawn target = FindSleepingColonist(r.pawn);
                 if (target == null) return;
                 r.letterSent = true;
                 TriggerNightAttack(r, target);
@@ -561,11 +561,12 @@ public class MapComponent_TemporaryVisitors : MapComponent
 
     /// <summary>
     /// Returns the first free colonist in list order who is in bed and asleep, not a random one.
+    /// The attacker is skipped: it joins the player faction, so it is listed among the colonists.
     /// </summary>
-    private Pawn FindSleepingColonist()
+    private Pawn FindSleepingColonist(Pawn attacker)
     {
         foreach (Pawn p in map.mapPawns.FreeColonistsSpawned)
-            if (p.InBed() && !p.Awake())
+            if (p != attacker && p.InBed() && !p.Awake())
                 return p;
         return null;
     }
