@@ -164,7 +164,7 @@ public class MapComponent_TemporaryVisitors : MapComponent
         declined.RemoveAll(p => p == null || p.DestroyedOrNull() || p.Dead || !p.Spawned);
 
         int tick = Find.TickManager.TicksGame;
-        if (tick % 2500 != 0) return;
+        if (tick % CheckInterval != 0) return;
 
         // Also backwards, because several branches remove the current record or call Remove while
         // the loop continues.
@@ -287,7 +287,7 @@ public class MapComponent_TemporaryVisitors : MapComponent
         // At 50 or more the pawn stays registered with letterSent true while the join letter
         // decides; lower scores leave at once in three tiers: 35 and up pay goodwill and 10 to 30
         // silver, 20 and up just leave, below 20 cost goodwill.
-        if (r.satisfactionScore >= 50f)
+        if (r.satisfactionScore >= JoinThreshold)
         {
             ChoiceLetter_StA_JoinRequest letter = (ChoiceLetter_StA_JoinRequest)LetterMaker.MakeLetter(
                 "StA_VisitorJoinRequest_Label".Translate(),
