@@ -37,7 +37,7 @@ public class JobDriver_InviteVisitorToStay : JobDriver
         this.FailOnDespawnedOrNull(TargetIndex.A);
         // The job fails once the visitor is dead, has no faction, belongs to the player or is
         // hostile to the player.
-        this.FailOn(() => !(!Visitor.Dead && Visitor.Faction != null && !Visitor.Faction.IsPlayer) || Visitor.HostileTo(Faction.OfPlayer));
+        this.FailOn(() => Visitor.Dead || Visitor.Faction == null || Visitor.Faction.IsPlayer || Visitor.HostileTo(Faction.OfPlayer));
 
         yield return Toils_Interpersonal.GotoInteractablePosition(TargetIndex.A);
         yield return Toils_Interpersonal.WaitToBeAbleToInteract(pawn);
@@ -51,11 +51,11 @@ public class JobDriver_InviteVisitorToStay : JobDriver
             Pawn visitor = Visitor;
             Map map = Map;
             // Rolled before the accept roll and used by both branches below.
-            bool shouldReveal = Rand.Chance(0.15f);
+            bool hasHiddenSide = Rand.Chance(0.15f);
 
             if (!Rand.Chance(FloatMenuOptionProvider_InviteVisitor.AcceptChance(pawn, visitor)))
             {
-                if (shouldReveal)
+                if (hasHiddenSide)
                 {
                     // If no hostile faction is found, the visitor keeps its current faction but
                     // still attacks.
@@ -80,18 +80,18 @@ public class JobDriver_InviteVisitorToStay : JobDriver
                 return;
             }
 
-            Lord lord2 = visitor.GetLord();
+            Lord visitLord = visitor.GetLord();
             // Read before SetFaction so that Register keeps the visitor's own faction.
             Faction originalFaction = visitor.Faction;
-            lord2?.RemovePawn(visitor);
-            if (lord2 != null && lord2.ownedPawns.NullOrEmpty()) map.lordManager.RemoveLord(lord2);
+            visitLord?.RemovePawn(visitor);
+            if (visitLord != null && visitLord.ownedPawns.NullOrEmpty()) map.lordManager.RemoveLord(visitLord);
 
             visitor.SetFaction(Faction.OfPlayer);
 
-            TemporaryVisitorOutcome outcome = shouldReveal ? TemporaryVisitorOutcome.Saboteur : TemporaryVisitorOutcome.EvaluateJoin;
+            TemporaryVisitorOutcome outcome = hasHiddenSide ? TemporaryVisitorOutcome.Saboteur : TemporaryVisitorOutcome.EvaluateJoin;
             // The int overload of Rand.Range excludes its upper bound, so 0, 1 or 2 is cast to
             // SaboteurBehavior.
-            SaboteurBehavior behavior = shouldReveal ? (SaboteurBehavior)Rand.Range(0, 3) : SaboteurBehavior.Theft;
+            SaboteurBehavior behavior = hasHiddenSide ? (SaboteurBehavior)Rand.Range(0, 3) : SaboteurBehavior.Theft;
 
             map.GetComponent<MapComponent_TemporaryVisitors>()
                .Register(visitor, originalFaction, RandomStayDuration, outcome, behavior);
