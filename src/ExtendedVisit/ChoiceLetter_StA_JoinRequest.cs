@@ -32,7 +32,7 @@ public class ChoiceLetter_StA_JoinRequest : ChoiceLetter
                 yield return Option_Close;
             else
             {
-                yield return new DiaOption(Translator.Translate("AcceptButton"))
+                yield return new DiaOption("AcceptButton".Translate())
                 {
                     resolveTree = true,
                     action = delegate
@@ -52,7 +52,7 @@ public class ChoiceLetter_StA_JoinRequest : ChoiceLetter
                         Find.LetterStack.RemoveLetter(this);
                     }
                 };
-                yield return new DiaOption(Translator.Translate("RejectLetter"))
+                yield return new DiaOption("RejectLetter".Translate())
                 {
                     resolveTree = true,
                     action = delegate

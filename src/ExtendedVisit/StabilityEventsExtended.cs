@@ -150,10 +150,10 @@ public class JobDriver_StA_NightAttack : JobDriver
                 Thing weapon = job.GetTarget(TargetIndex.A).Thing;
                 // The state is re-checked because the weapon could change between arriving and
                 // equipping; it leaves the map before going into equipment.
-                if (weapon is ThingWithComps unpacked && !weapon.DestroyedOrNull() && weapon.Spawned)
+                if (weapon is ThingWithComps weaponWithComps && !weapon.DestroyedOrNull() && weapon.Spawned)
                 {
                     weapon.DeSpawn();
-                    pawn.equipment.AddEquipment(unpacked);
+                    pawn.equipment.AddEquipment(weaponWithComps);
                 }
             };
             yield return equip;
